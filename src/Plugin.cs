@@ -101,10 +101,10 @@ namespace PeriaptCompatibility
                     // Assigning through the ref parameter makes the original SetCraftableDefs
                     // receive the filtered array instead of the caller's.
                     newCraftableDefs = keep.ToArray();
-                    FieldInfo svc = AccessTools.Field(typeof(ContentManager), "_craftableDefs");
+                    FieldInfo craftableDefsField = AccessTools.Field(typeof(ContentManager), "_craftableDefs");
                     // The field is static, hence the null target. If it is not found, only the
                     // catalog gets the filtered list.
-                    if (svc != null) svc.SetValue(null, newCraftableDefs);
+                    if (craftableDefsField != null) craftableDefsField.SetValue(null, newCraftableDefs);
                 }
             }
             catch (Exception e) { Plugin.Log.LogError(e); }
