@@ -218,9 +218,9 @@ namespace PeriaptCompatibility
                 HashSet<string> allowed = Plugin.Allowed();
                 // This applies the same ingredient rule as SetDefsPatch, but only to live entries
                 // whose result is the Zoea pickup.
-                var bad = new Func<object, bool>(entry =>
+                Func<object, bool> bad = entry =>
                     entry is CraftableCatalog.RecipeEntry r && r.result == pickup
-                    && !Plugin.RecipeAllowed(r.recipe, allowed));
+                    && !Plugin.RecipeAllowed(r.recipe, allowed);
 
                 // Only removals from allRecipes are counted. The search tables hold the same
                 // entries and are pruned without counting.
