@@ -18,7 +18,7 @@ namespace PeriaptCompatibility
     {
         internal const string Zoea = "VoidMegaCrabItem";
         internal static ConfigEntry<string> KeepFor;
-        internal static ConfigEntry<bool> LarvaRecipe;
+        internal static ConfigEntry<bool> RestoreLarva;
         internal static ManualLogSource Log;
 
         private void Awake()
@@ -27,7 +27,7 @@ namespace PeriaptCompatibility
             KeepFor = Config.Bind("General", "Items allowed to craft into Zoea", "BeetleGland",
                 "Comma-separated internal item names. A recipe that makes Newly Hatched Zoea is only " +
                 "kept if it uses one of these (default: Queen's Gland).");
-            LarvaRecipe = Config.Bind("General", "Restore Pluripotent Larva with Irradiant Pearl", true,
+            RestoreLarva = Config.Bind("General", "Restore Pluripotent Larva with Irradiant Pearl", true,
                 "Adds a Wandering CHEF recipe: a consumed Pluripotent Larva + Irradiant Pearl = Pluripotent Larva.");
 
             new Harmony("evrotor.periaptcompatibility").PatchAll(typeof(Plugin).Assembly);
@@ -130,7 +130,7 @@ namespace PeriaptCompatibility
 
         internal static CraftableDef Get()
         {
-            if (!Plugin.LarvaRecipe.Value) return null;
+            if (!Plugin.RestoreLarva.Value) return null;
             // The def is built once and reused on later calls, keeping one CraftableDef instance
             // across catalog loads.
             if (def) return def;
@@ -174,7 +174,7 @@ namespace PeriaptCompatibility
             __state = true;
             try
             {
-                if (!Plugin.LarvaRecipe.Value) return;
+                if (!Plugin.RestoreLarva.Value) return;
                 ItemDef consumed = ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex("ExtraLifeVoidConsumed"));
                 if (!consumed) return;
                 // Saves the original flag so that Postfix puts it back after the call. The item is
@@ -189,7 +189,7 @@ namespace PeriaptCompatibility
         {
             try
             {
-                if (!Plugin.LarvaRecipe.Value) return;
+                if (!Plugin.RestoreLarva.Value) return;
                 ItemDef consumed = ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex("ExtraLifeVoidConsumed"));
                 if (consumed) consumed.canRemove = __state;
             }

@@ -48,22 +48,22 @@ public class PluginTests
     [Fact]
     public void RestoreRecipeIsAddedOnceAndOnlyWhenOn()
     {
-        Plugin.LarvaRecipe.Value = true;
+        Plugin.RestoreLarva.Value = true;
         ContentManager.FinishLoading(new[] { Def("Hoof", Recipe("Syringe")) });
         CraftableCatalog.SetCraftableDefs(ContentManager.craftableDefs);
         Recipe restore = Assert.Single(CraftableCatalog.allRecipes, e => e.result == Pickup("ExtraLifeVoid")).recipe;
         Assert.Equal(new[] { Get("ExtraLifeVoidConsumed"), Get("ShinyPearl") }, restore.ingredients.Select(i => i.pickup));
 
-        Plugin.LarvaRecipe.Value = false;
+        Plugin.RestoreLarva.Value = false;
         ContentManager.FinishLoading(new[] { Def("Hoof", Recipe("Syringe")) });
         Assert.Single(CraftableCatalog.allRecipes);
-        Plugin.LarvaRecipe.Value = true;
+        Plugin.RestoreLarva.Value = true;
     }
 
     [Fact]
     public void StationOffersRestoreForConsumedLarva()
     {
-        Plugin.LarvaRecipe.Value = true;
+        Plugin.RestoreLarva.Value = true;
         ContentManager.FinishLoading(new[] { Def("Hoof", Recipe("Syringe")) });
         List<CraftableCatalog.RecipeEntry> options = new CraftingController()
             .GetGeneratedOptionsFromInteractor(new[] { Get("ExtraLifeVoidConsumed"), Get("ShinyPearl") });
