@@ -17,14 +17,14 @@ namespace PeriaptCompatibility
     public class Plugin : BaseUnityPlugin
     {
         internal const string Zoea = "VoidMegaCrabItem";
-        internal static ConfigEntry<string> KeepFor;
+        internal static ConfigEntry<string> AllowedItems;
         internal static ConfigEntry<bool> RestoreLarva;
         internal static ManualLogSource Log;
 
         private void Awake()
         {
             Log = Logger;
-            KeepFor = Config.Bind("General", "Items allowed to craft into Zoea", "BeetleGland",
+            AllowedItems = Config.Bind("General", "Items allowed to craft into Zoea", "BeetleGland",
                 "Comma-separated internal item names. A recipe that makes Newly Hatched Zoea is only " +
                 "kept if it uses one of these (default: Queen's Gland).");
             RestoreLarva = Config.Bind("General", "Restore Pluripotent Larva with Irradiant Pearl", true,
@@ -39,7 +39,7 @@ namespace PeriaptCompatibility
         /// an empty set, so every Zoea recipe that has ingredients fails RecipeAllowed.
         /// </summary>
         internal static HashSet<string> Allowed() =>
-            new HashSet<string>(KeepFor.Value.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0));
+            new HashSet<string>(AllowedItems.Value.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0));
 
         // Whether this recipe is a legitimate way to make a Zoea, judged on
         // its ingredients: it must take one of the allowed items.

@@ -34,7 +34,7 @@ public class PluginTests
     [Fact]
     public void CatalogKeepsOnlyAllowedZoeaRecipes()
     {
-        Plugin.KeepFor.Value = "BeetleGland";
+        Plugin.AllowedItems.Value = "BeetleGland";
         Recipe good = Recipe("BeetleGland", "Hoof");
         CraftableDef zoea = Def(Plugin.Zoea, good, Recipe("Hoof", "Syringe")), none = Def(Plugin.Zoea, Recipe("Syringe"));
         CraftableDef hoof = Def("Hoof", Recipe("Syringe"));
@@ -74,7 +74,7 @@ public class PluginTests
     [Fact]
     public void LateZoeaRecipesArePrunedAtLoadAndMainMenu()
     {
-        Plugin.KeepFor.Value = "BeetleGland";
+        Plugin.AllowedItems.Value = "BeetleGland";
         ContentManager.FinishLoading(new CraftableDef[0]);
         Recipe good = Recipe("BeetleGland"), bad = Recipe("Syringe"), later = Recipe("Hoof");
         CraftableCatalog.AddRecipe(Get(Plugin.Zoea), good);
@@ -90,9 +90,9 @@ public class PluginTests
     [Fact]
     public void AllowedTrimsAndSkipsBlankNames()
     {
-        Plugin.KeepFor.Value = " BeetleGland, ,Foo ";
+        Plugin.AllowedItems.Value = " BeetleGland, ,Foo ";
         Assert.Equal(new HashSet<string> { "BeetleGland", "Foo" }, Plugin.Allowed());
-        Plugin.KeepFor.Value = "";
+        Plugin.AllowedItems.Value = "";
         Assert.Empty(Plugin.Allowed());
     }
 
